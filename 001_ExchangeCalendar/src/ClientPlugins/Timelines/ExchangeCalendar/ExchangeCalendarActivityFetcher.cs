@@ -1,0 +1,35 @@
+// ReSharper disable UnusedParameter.Local
+
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings) : IActivityFetcher
+    {
+        private readonly ITimelineEntityFactory timelineEntityFactory = timelineEntityFactory;
+        private readonly Office365Credentials credentials = credentials;
+        private readonly Office365CalendarService office365CalendarService = office365CalenderService;
+        private readonly IPE iIpe = iIpe;
+        private readonly GlobalAppSettings globalAppSettings = globalAppSettings;
+
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
+        {
+            var customer = (timelineEntityFactory.Create<Group>(timeline) ?? timelineEntityFactory.Create<Activity>(timeline))?.Value;
+
+            var activityGenerator = new Office365CalendarActivityGenerator(credentials.User, office365CalendarService);
+            var activities = activityGenerator.GetActivities(startDate, endDate, customer, 0).OrderBy(a => a.EndTime);
+
+            foreach (var i in activities)
+                yield return i;
+        }
+    }
+}

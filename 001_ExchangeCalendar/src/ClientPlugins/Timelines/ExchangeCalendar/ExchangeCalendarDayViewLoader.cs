@@ -1,0 +1,45 @@
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings) : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory timelineEntityFactory = timelineEntityFactory;
+        private readonly Office365Credentials credentials = credentials;
+        private readonly Office365CalendarService office365CalendarService = office365CalenderService;
+        private readonly IPE iIpe = iIpe;
+        private readonly GlobalAppSettings globalAppSettings = globalAppSettings;
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(() =>
+            {
+                foreach (var timeline in timelinesWithTimestamps.Keys)
+                {
+                    var customer = (timelineEntityFactory.Create<Group>(timeline) ?? timelineEntityFactory.Create<Activity>(timeline))?.Value;
+                    if (customer == null)
+                    {
+                        var results = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null);
+                        results[timeline] = new DayViewLoadResult([], new Folder[0], null);
+                        onLoadComplete(results, null);
+
+                        continue;
+                    }
+
+                    var activityGenerator = new Office365CalendarActivityGenerator(credentials.User, office365CalendarService);
+                    var activities = activityGenerator.GetActivities((ManicDate)fromLocalTime, (ManicDate)toLocalTime, customer, 0).ToArray();
+                    var dict = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null));
+                    onLoadComplete(dict, null);
+                }
+            });
+        }
+    }
+}

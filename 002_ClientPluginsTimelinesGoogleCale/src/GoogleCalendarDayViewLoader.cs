@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Folders;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Helpers;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarDayViewLoader : IDayViewLoader
+{
+	public GoogleCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter)
+	{
+		_timelineEntityFactory = timelineEntityFactory;
+		_googleCalendarImporter = googleCalendarImporter;
+	}
+
+	public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+	{
+		ThreadHelper.QueueUserWorkItem(delegate
+		{
+			try
+			{
+				foreach (var timeline in timelinesWithTimestamps.Keys)
+				{
+					var t = timeline;
+
+					try
+					{
+						var googleCalendarTimeline = (ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarTimeline) t;
+						onLoadComplete(new[]
+						{
+							t
+						}.ToDictionary(a => a, a => new DayViewLoadResult(_googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey, () => _timelineEntityFactory.Create<Group>(t), () => _timelineEntityFactory.Create<Activity>(t), googleCalendarTimeline.CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], null)), null);
+					}
+					catch (Exception ex)
+					{
+						onLoadComplete(new[]
+						{
+							t
+						}.ToDictionary(a => a, a => (DayViewLoadResult) null), ex);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) null), ex);
+			}
+		});
+	}
+
+	private readonly ITimelineEntityFactory _timelineEntityFactory;
+	private readonly GoogleCalendarImporter _googleCalendarImporter;
+}

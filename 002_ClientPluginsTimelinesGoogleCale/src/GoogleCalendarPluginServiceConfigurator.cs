@@ -1,0 +1,23 @@
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
+{
+	private readonly PluginContext _pluginContext;
+
+	public GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext)
+	{
+		_pluginContext = pluginContext;
+	}
+
+	public void ConfigureServices(IServiceCollection services)
+	{
+		services.AddSingleton<GoogleCalendarService>(new GoogleCalendarService(_pluginContext.ContentDir));
+		services.AddSingleton<GoogleCalendarImporter>();
+		services.AddSingleton<GoogleCalendarDayViewLoader>();
+		services.AddSingleton<GoogleCalendarActivityFetcher>();
+	}
+}

@@ -1,0 +1,15 @@
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+using Plugins.AutoCAD;
+
+namespace Plugins.AutoCAD
+{
+    public class AutoCADPluginServiceConfigurator : IServiceConfigurator
+    {
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<IDocumentRetreiver, AutoCADRetriever>();
+        }
+    }
+}
