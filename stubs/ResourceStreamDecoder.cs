@@ -1,0 +1,7 @@
+// Stand-in for the decoder of the parts' hidden resources (ResourceStrings, Constants). The resources stay hidden:
+// it decodes nothing, so the jobs that rest on them stop here.
+internal static class ResourceStreamDecoder
+{
+    public static System.IO.Stream Decode(System.IO.Stream stream) =>
+        throw new System.NotSupportedException("The part's strings and constants are hidden resources and are not decoded here.");
+}
