@@ -8,8 +8,6 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using System.Linq;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.Tags;
-using System.Diagnostics;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Time;

@@ -12,7 +12,6 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Plugins.Tags;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

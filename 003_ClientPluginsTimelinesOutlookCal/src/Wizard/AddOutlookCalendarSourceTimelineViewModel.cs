@@ -199,8 +199,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (OutlookCalendarTimeline)timelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-                    timeline.SourceTypeName = "OutlookCalendar";
+                    timeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                     timeline = (OutlookCalendarTimeline)State.EditedTimeline;

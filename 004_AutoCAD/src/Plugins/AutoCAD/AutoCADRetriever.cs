@@ -22,6 +22,8 @@ namespace Plugins.AutoCAD
             return string.Equals(application.ProcessName, ResourceStrings.GetString(16658), StringComparison.OrdinalIgnoreCase);
         }
 
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application) => GetAutoCADDocumentName();
+
         private DocumentInfo GetAutoCADDocumentName()
         {
             DocumentInfo documentInfo = null;
