@@ -23,13 +23,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            var customer = (timelineEntityFactory.Create<Group>(timeline) ?? timelineEntityFactory.Create<Activity>(timeline))?.Value;
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            TimeSpan dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
-            var activityGenerator = new Office365CalendarActivityGenerator(credentials.User, office365CalendarService);
-            var activities = activityGenerator.GetActivities(startDate, endDate, customer, 0).OrderBy(a => a.EndTime);
+            for (var date = endDate; date >= startDate; date--)
+            {
+                var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, () => timelineEntityFactory.Create<Group>(timeline),
+                    () => timelineEntityFactory.Create<Activity>(timeline), date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift),
+                    office365CalendarService, iIpe.Decrypt, dayStartShift).OrderBy(a => a.EndTime);
 
-            foreach (var i in activities)
-                yield return i;
+                foreach (var i in activities)
+                    yield return i;
+            }
         }
     }
 }

@@ -24,20 +24,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
-                    var customer = (timelineEntityFactory.Create<Group>(timeline) ?? timelineEntityFactory.Create<Activity>(timeline))?.Value;
-                    if (customer == null)
+                    try
                     {
-                        var results = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null);
-                        results[timeline] = new DayViewLoadResult([], new Folder[0], null);
-                        onLoadComplete(results, null);
-
-                        continue;
+                        var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+                        credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+                        var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, () => timelineEntityFactory.Create<Group>(timeline),
+                            () => timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, office365CalendarService, iIpe.Decrypt,
+                            globalAppSettings.GetSnapshot().GetDayStartShift());
+                        var dict = new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null));
+                        onLoadComplete(dict, null);
                     }
-
-                    var activityGenerator = new Office365CalendarActivityGenerator(credentials.User, office365CalendarService);
-                    var activities = activityGenerator.GetActivities((ManicDate)fromLocalTime, (ManicDate)toLocalTime, customer, 0).ToArray();
-                    var dict = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null));
-                    onLoadComplete(dict, null);
+                    catch (Exception ex)
+                    {
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                    }
                 }
             });
         }

@@ -38,8 +38,8 @@ public class ExchangeCalendarPlugin
             ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
             () => new ExchangeCalendarTimeline(
                 timelineType: timelineType,
-                displayNameBase: "ManicTime.Plugins.ExchangeCalendar.DisplayNameBase",
-                defaultDisplayPrefix: "ManicTime.Plugins.ExchangeCalendar.DefaultDisplayPrefix",
+                typeName: "ManicTime.Plugins.ExchangeCalendar.DisplayNameBase",
+                genericTypeName: "ManicTime.Plugins.ExchangeCalendar.DefaultDisplayPrefix",
                 getDefaultDisplayName: p => p.TimelineType.GetDefaultDisplayName()));
 
         timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(

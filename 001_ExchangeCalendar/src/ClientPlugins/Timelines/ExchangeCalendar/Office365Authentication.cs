@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       try
       {
         var publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
-                                                      .WithAuthority(AadAuthorityAudience.AzureAdAllCloudsAndPersonalMicrosoftAccount, true)
+                                                      .WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true)
                                                       .WithRedirectUri(AuthenticationConstants.ReplyUri)
                                                       .Build();
 

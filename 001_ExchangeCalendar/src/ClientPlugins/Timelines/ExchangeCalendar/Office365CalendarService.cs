@@ -33,7 +33,7 @@ public class Office365CalendarService
             }
             else
             {
-                await _authentication.RefreshTokenSilentlyAsync(cancellationToken: cancellationToken)
+                await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: true, cancellationToken: cancellationToken)
                     .ConfigureAwait(false);
             }
 

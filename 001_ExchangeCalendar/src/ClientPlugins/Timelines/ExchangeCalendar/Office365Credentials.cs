@@ -1,8 +1,6 @@
 using System;
 using ClientPlugins;
 using ClientPlugins.Timelines.ExchangeCalendar;
-using Finkit.ManicTime.Client.Extensibility;
-using Finkit.ManicTime.Common.Extensibility;
 using ManicTime.Office365Calendar;
 using System.Collections.Concurrent;
 using System.IO;

@@ -259,9 +259,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline editedTimeline;
                 if (State.EditedTimeline == null)
                 {
-                    editedTimeline = (ExchangeCalendarTimeline)timelineFactory.Create(SettingsKeys.Office365CalendarSettingsKeyFormat,
-                        SettingsKeys.Office365CalendarSettingsKeyFormat);
-                    editedTimeline.SourceTypeName = SettingsKeys.Office365CalendarSettingsKeyFormat;
+                    editedTimeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+                        ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+                    editedTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                     editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
