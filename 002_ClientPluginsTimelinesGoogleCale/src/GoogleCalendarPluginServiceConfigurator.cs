@@ -1,6 +1,7 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -19,5 +20,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 		services.AddSingleton<GoogleCalendarImporter>();
 		services.AddSingleton<GoogleCalendarDayViewLoader>();
 		services.AddSingleton<GoogleCalendarActivityFetcher>();
+		services.AddTransient<AddGoogleCalendarTimelineViewModel>();
 	}
 }

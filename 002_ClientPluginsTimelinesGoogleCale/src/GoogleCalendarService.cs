@@ -25,8 +25,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
     public GoogleCalendarService(string keyPath)
     {
-      clientSecret = StringLookup.GetString(35617);
-      clientId = StringLookup.GetString(35254);
+      clientSecret = ResourceStrings.GetString(35617);
+      clientId = ResourceStrings.GetString(35254);
       dataStore = new Google.Apis.Util.Store.FileDataStore(keyPath, true);
     }
 
@@ -44,7 +44,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
       }
       catch (System.ArgumentException)
       {
-        throw new System.Exception(StringLookup.GetString(35741));
+        throw new System.Exception(ResourceStrings.GetString(35741));
       }
     }
 
@@ -84,7 +84,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
       return new Google.Apis.Calendar.v3.CalendarService(new Google.Apis.Services.BaseClientService.Initializer()
       {
         HttpClientInitializer = credential,
-        ApplicationName = StringLookup.GetString(35605)
+        ApplicationName = ResourceStrings.GetString(35605)
       });
     }
 
@@ -96,7 +96,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         Summary = entry.Summary,
         Id = entry.Id,
         Description = entry.Description,
-        BackgroundColor = new System.Windows.Media.SolidColorBrush(ToMediaColor(Oblatix.ManicTime.Shared.Helpers.ColorHelper.ToArgb(entry.BackgroundColor)))
+        BackgroundColor = new System.Windows.Media.SolidColorBrush(ToMediaColor(Finkit.ManicTime.Shared.Helpers.ColorHelper.ToArgb(entry.BackgroundColor)))
       };
     }
   }

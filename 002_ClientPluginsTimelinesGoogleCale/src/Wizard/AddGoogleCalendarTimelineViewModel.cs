@@ -7,14 +7,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 
 using Google.Apis.Auth.OAuth2;
 
@@ -119,8 +119,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       this.timelineFactory = timelineFactory;
       this.googleCalendarService = googleCalendarService;
 
-      Name = Translation.Current[StringLookup.GetString (34908)];
-      Title = Translation.Current[StringLookup.GetString (34908)];
+      Name = Translation.Current[ResourceStrings.GetString (34908)];
+      Title = Translation.Current[ResourceStrings.GetString (34908)];
       HelpTopic = WebTopics.HelpAddGoogleTimeline;
 
       AuthorizeCommand = new DelegateCommand (async () => {
@@ -162,7 +162,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
       var isNewTimeline = State.EditedTimeline == null;
       if (!isNewTimeline) {
-        Title = String.IsNullOrEmpty (State.EditedTimeline.DisplayName) ? Translation.Current[StringLookup.GetString (35615)] : State.EditedTimeline.DisplayName;
+        Title = String.IsNullOrEmpty (State.EditedTimeline.DisplayName) ? Translation.Current[ResourceStrings.GetString (35615)] : State.EditedTimeline.DisplayName;
 
         await SearchCalendar();
         }
@@ -179,20 +179,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         if (credential == null)
           return false;
 
-        googleTimeline = (GoogleCalendarTimeline)timelineFactory.Create (StringLookup.GetString (34873), StringLookup.GetString (34834));
-        googleTimeline.SourceTypeName = StringLookup.GetString (34873);
+        googleTimeline = (GoogleCalendarTimeline)timelineFactory.Create (ResourceStrings.GetString (34873), ResourceStrings.GetString (34834));
+        googleTimeline.SourceTypeName = ResourceStrings.GetString (34873);
         googleTimeline.SourceAddress = "";
         googleTimeline.TimelineKey = timelineKey;
         }
       else
         googleTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
 
-      googleTimeline.DisplayName = String.IsNullOrEmpty (Title) ? Translation.Current[StringLookup.GetString (36842)] : Title;
-      googleTimeline.UpdateInterval = TimeSpan.FromMinutes (ArrayResources.GetInt32 (6));
+      googleTimeline.DisplayName = String.IsNullOrEmpty (Title) ? Translation.Current[ResourceStrings.GetString (36842)] : Title;
+      googleTimeline.UpdateInterval = TimeSpan.FromMinutes (Constants.GetInt32 (6));
 
       var checkedCalendars = CalendarList.Where (_=> _.IsChecked).ToArray();
       if (!checkedCalendars.Any()) {
-        Error = new ArgumentException (StringLookup.GetString (36823));
+        Error = new ArgumentException (ResourceStrings.GetString (36823));
         ConnectionStatusVisible = true;
         return false;
         }
