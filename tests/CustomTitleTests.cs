@@ -93,7 +93,7 @@ public class CustomTitleTests : IDisposable
     [InlineData("app\t^(.+) - App$\t^(.+) - App$\t\t\t\t[$1]", "doc | [doc]")]
     [InlineData("app\t^(.+) - App$\t^(.+) - Other$\t\t\t\t[$1]\napp\t^(.+) - App$\t(App)", "doc | App")]
     [InlineData("# app\t^(.+) - App$\napp ^(.+) - App$\n\tapp\t^(.+)$", null)]
-    public void RuleColumnsAndLines(string rules, string expected)
+    public void RuleColumnsAndLines(string rules, string? expected)
     {
         test.Write(LocalRules, rules);
 

@@ -99,7 +99,7 @@ public class ExchangeCalendarTests : IDisposable
     [InlineData("2026-12-18T23:00", "2026-12-18T23:30", "UTC", null, null)]
     [InlineData("2026-12-17T22:00", "2026-12-17T23:00", "UTC", null, null)]
     [InlineData("2026-12-18T01:00", "2026-12-18T02:00", "Pacific Standard Time", "18 10:00", "18 11:00")]
-    public void EventTimesAreInTheMailboxTimeZoneAndCutToTheDay(string start, string end, string timeZone, string expectedStart, string expectedEnd)
+    public void EventTimesAreInTheMailboxTimeZoneAndCutToTheDay(string start, string end, string timeZone, string? expectedStart, string? expectedEnd)
     {
         var item = new CalendarItem
         {
