@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CalendarServer;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Host;
@@ -90,6 +91,18 @@ public class ExchangeCalendarTests : IDisposable
         Assert.Null(activities);
         Assert.Contains("401", error.GetBaseException().Message);
         Assert.Contains("401", thrown.GetBaseException().Message);
+    }
+
+    [Fact]
+    public void ALegacyWebServiceTimelineGoesToTheWebServiceAndStopsAtItsHiddenAddress()
+    {
+        var timeline = host.CreateTimeline(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+            JsonSerializer.SerializeToElement(new { email = "password", server = "user@example.com" }));
+
+        var (_, error) = host.LoadDay(timeline, Day);
+
+        Assert.Contains("hidden", error.GetBaseException().Message);
+        Assert.Contains(nameof(ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.ExchangeCalendarService), error.StackTrace);
     }
 
     [Theory]

@@ -116,7 +116,7 @@ public sealed class PluginHost : IDisposable
         var timeline = Timelines.Create(typeName, typeName);
         timeline.SourceTypeName = typeName;
         foreach (var property in properties.EnumerateObject())
-            timeline.Properties[property.Name] = property.Value.Clone();
+            timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
         return timeline;
     }
 

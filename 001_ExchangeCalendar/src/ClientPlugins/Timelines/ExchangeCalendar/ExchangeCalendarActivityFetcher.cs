@@ -24,7 +24,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
             var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
-            credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            if (exchangeCalendarTimeline.AccessToken != null)
+                credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
             TimeSpan dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
             for (var date = endDate; date >= startDate; date--)

@@ -27,7 +27,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     try
                     {
                         var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
-                        credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+                        if (exchangeCalendarTimeline.AccessToken != null)
+                            credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
                         var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, () => timelineEntityFactory.Create<Group>(timeline),
                             () => timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, office365CalendarService, iIpe.Decrypt,
                             globalAppSettings.GetSnapshot().GetDayStartShift());
