@@ -48,9 +48,9 @@ public class ExchangeCalendarTests : IDisposable
         // The Work calendar's events come in two pages.
         Assert.Equal(
         [
-            "18 00:00-19 00:00 Company holiday [Work E81123] inactive",
+            "18 00:00-18 23:59 Company holiday [Work E81123] inactive",
             "18 09:00-18 09:30 Standup (Room 1) [Blue, Team] [Work E81123]",
-            "18 23:30-19 00:00 Release [Work E81123]",
+            "18 23:30-18 23:59 Release [Work E81123]",
             "18 16:00-18 17:00 Dentist (Main Street 5) [Home 0078D4]"
         ], activities.Select(Show));
     }
@@ -75,8 +75,8 @@ public class ExchangeCalendarTests : IDisposable
             "19 08:00-19 09:00 Yoga [Home 0078D4]",
             "18 09:00-18 09:30 Standup (Room 1) [Blue, Team] [Work E81123]",
             "18 16:00-18 17:00 Dentist (Main Street 5) [Home 0078D4]",
-            "18 00:00-19 00:00 Company holiday [Work E81123] inactive",
-            "18 23:30-19 00:00 Release [Work E81123]"
+            "18 00:00-18 23:59 Company holiday [Work E81123] inactive",
+            "18 23:30-18 23:59 Release [Work E81123]"
         ], activities.Select(Show));
     }
 

@@ -92,7 +92,7 @@ namespace Finkit.ManicTime.Shared.Time
         public static DateTime AsStartDateTime(this int date, TimeSpan dayStartShift) =>
             DateOnly.FromDayNumber(date).ToDateTime(TimeOnly.MinValue) + dayStartShift;
 
-        public static DateTime AsEndDateTime(this int date, TimeSpan dayStartShift) => AsStartDateTime(date + 1, dayStartShift);
+        public static DateTime AsEndDateTime(this int date, TimeSpan dayStartShift) => AsStartDateTime(date + 1, dayStartShift).AddTicks(-1);
     }
 }
 
