@@ -41,8 +41,8 @@ public class GoogleCalendarImporter
 
 					return g.CalendarEvents
 						.Where(a => a.IsAllDay
-						            || (a.StartTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayShift)
-						                && a.EndTime.DateTime.FromUnshiftedDateTime() >= to.AsStartDate(dayShift)))
+						            || (a.StartTime.DateTime.FromUnshiftedDateTime() <= to.AsStartDate(dayShift)
+						                && a.EndTime.DateTime.FromUnshiftedDateTime() >= from.AsStartDate(dayShift)))
 						.Select(a => //activity
 						{
 							var activity = createActivity();

@@ -124,6 +124,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       HelpTopic = WebTopics.HelpAddGoogleTimeline;
 
       AuthorizeCommand = new DelegateCommand (async () => {
+        Error = null;
         try {
           IsRefreshing = true;
           ShowCancelButton = true;
@@ -164,7 +165,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       if (!isNewTimeline) {
         Title = String.IsNullOrEmpty (State.EditedTimeline.DisplayName) ? Translation.Current[ResourceStrings.GetString (35615)] : State.EditedTimeline.DisplayName;
 
-        await SearchCalendar();
+        try {
+          await SearchCalendar();
+          }
+        catch (Exception ex) {
+          Error = ex;
+          }
         }
 
       AuthorizeCommand.CanExecute = isNewTimeline;
@@ -190,7 +196,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       googleTimeline.DisplayName = String.IsNullOrEmpty (Title) ? Translation.Current[ResourceStrings.GetString (36842)] : Title;
       googleTimeline.UpdateInterval = TimeSpan.FromMinutes (Constants.GetInt32 (6));
 
-      var checkedCalendars = CalendarList.Where (_=> _.IsChecked).ToArray();
+      var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where (_=> _.IsChecked).ToArray();
       if (!checkedCalendars.Any()) {
         Error = new ArgumentException (ResourceStrings.GetString (36823));
         ConnectionStatusVisible = true;
