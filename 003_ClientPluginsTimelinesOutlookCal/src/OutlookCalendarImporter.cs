@@ -155,7 +155,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         Group categoryGroup = getNewGroup();
                         categoryGroup.DisplayName = outlookCategory.InvokeMethod("Name", BindingFlags.GetProperty).ToString();
-                        categoryGroup.Color = OutlookGroups.MapOutlookColorToColor((int)outlookCategory.InvokeMethod("Color", BindingFlags.GetProperty));
+                        try
+                        {
+                            categoryGroup.Color = OutlookGroups.MapOutlookColorToColor((int)outlookCategory.InvokeMethod("Color", BindingFlags.GetProperty));
+                        }
+                        catch (ArgumentOutOfRangeException)
+                        {
+                            // A category without a colour keeps the group's colour.
+                        }
                         categoryGroup.SourceId = categoryGroup.DisplayName;
                         categoryGroup.DisplayKey = categoryGroup.DisplayName;
                         outlookGroups.Add(categoryGroup);
@@ -260,6 +267,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         calendarItem = restrictedItems.InvokeMethod("GetNext", BindingFlags.InvokeMethod);
                     }
 
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(outlookCalendarItems);
                     Marshal.ReleaseComObject(outlookEventFolder);
                 }
