@@ -65,6 +65,15 @@ public class ExchangeCalendarTests : IDisposable
     }
 
     [Fact]
+    public void ATimelineSavedWithoutATokenCacheLoadsItsDay()
+    {
+        var (activities, error) = host.LoadDay(SavedTimeline(p => p.Remove("cache")), Day);
+
+        Assert.Null(error);
+        Assert.Equal(4, activities.Length);
+    }
+
+    [Fact]
     public void ActivityFetcherReturnsEachDaysEvents()
     {
         var activities = host.Fetch(SavedTimeline(), Day, Day.AddDays(1));

@@ -102,7 +102,7 @@ public class Office365CalendarService
         timeline.AccessToken = _credentials.AccessToken;
         timeline.ValidUntilUtc = _credentials.ValidUntilUtc.FormatIso8601();
 
-        timeline.SerializedTokenCache = _credentials.SerializedTokenCache.Select(a => (int)a).ToArray();
+        timeline.SerializedTokenCache = _credentials.SerializedTokenCache?.Select(a => (int)a).ToArray();
         timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
 
         var saveTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;

@@ -55,7 +55,7 @@ public class Office365Credentials
         }
         AccessToken = timeline.AccessToken;
 
-        SerializedTokenCache = timeline.SerializedTokenCache.Select(i => (byte)i).ToArray();
+        SerializedTokenCache = timeline.SerializedTokenCache?.Select(i => (byte)i).ToArray();
         SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
     }
 }

@@ -327,10 +327,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         protected override void OnCancel()
         {
-            if (cancellationTokenSource != null)
+            var tokenSource = cancellationTokenSource;
+            if (tokenSource != null)
             {
-                cancellationTokenSource.Cancel();
-                cancellationTokenSource.Dispose();
+                tokenSource.Cancel();
+                tokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
