@@ -27,11 +27,11 @@ public class CustomTitlePlugin : IDisposable
 
         m_CustomTitleRetreiver = customTitleRetreiver;
 
-        PreserveOldConfigFile(m_CustomTitleRetreiver.GetLocalRulesFilePath());
+        EnsureRulesFileExists(m_CustomTitleRetreiver.GetLocalRulesFilePath());
 
-        var newConfigFile = Path.Combine(settingsSnapshot.DataDir(), "CustomTitle/Rules.cs");
+        var oldConfigFile = Path.Combine(settingsSnapshot.DataDir(), "CustomTitle/Rules.cs");
 
-        MoveOldConfigFile(newConfigFile, m_CustomTitleRetreiver.GetLocalRulesFilePath());
+        MoveOldConfigFile(oldConfigFile, m_CustomTitleRetreiver.GetLocalRulesFilePath());
     }
 
     private void AppSettingsChanged(IGlobalAppSettingsSnapshot settings)
@@ -79,7 +79,7 @@ public class CustomTitlePlugin : IDisposable
         }
     }
 
-    private void PreserveOldConfigFile(string filePath)
+    private void EnsureRulesFileExists(string filePath)
     {
         try
         {
