@@ -24,13 +24,13 @@ internal sealed class ResourceStrings
 
 		private LazyStringTable()
 		{
-			Stream textFilePath = ResourceStreamDecoder.Decode(Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName));
+			Stream stream = ResourceStreamDecoder.Decode(Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName));
 			_consts = new Dictionary<int, string>();
-			BinaryReader reader = new BinaryReader(textFilePath);
-			long length = textFilePath.Length;
-			while (textFilePath.Position < length)
+			BinaryReader reader = new BinaryReader(stream);
+			long length = stream.Length;
+			while (stream.Position < length)
 			{
-				_consts.Add(((int)textFilePath.Position + 33) ^ 17700, reader.ReadString());
+				_consts.Add(((int)stream.Position + 33) ^ 17700, reader.ReadString());
 			}
 		}
 

@@ -7,16 +7,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Plugins.AutoCAD;
 
 namespace Plugins.AutoCAD
 {
     [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.PerProcessAndPidHash)]
     public class AutoCADRetriever : DocumentRetreiverBase
     {
-        private readonly Dictionary<string, DocumentInfo> _documentsCache = new();
-        private const uint RpcServerCallRetryLater = 2147549450u;
-
         protected override bool CheckForProcess(ApplicationInfo application)
         {
             return string.Equals(application.ProcessName, ResourceStrings.GetString(16658), StringComparison.OrdinalIgnoreCase);
