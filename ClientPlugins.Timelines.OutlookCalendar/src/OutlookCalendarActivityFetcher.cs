@@ -34,7 +34,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
       for (var day = endDate; day >= startDate; day--)
         foreach (var activity in OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                    outlookCalendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
-                   () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), day.AsStartDateTime((TimeSpan)dayStartShift), day.AsEndDateTime((TimeSpan)dayStartShift), (TimeSpan)dayStartShift).OrderByDescending(a => a.EndTime))
+                   () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), day.AsStartDateTime(dayStartShift), day.AsEndDateTime(dayStartShift), dayStartShift).OrderByDescending(a => a.EndTime))
           yield return activity;
     }
   }

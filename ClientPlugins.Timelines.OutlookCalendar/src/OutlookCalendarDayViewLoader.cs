@@ -41,7 +41,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ =>
                   new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                     outlookCalendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
-                    () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift()), Array.Empty<Folder>(), null)), null);
+                    () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, globalAppSettings.GetSnapshot().GetDayStartShift()), Array.Empty<Folder>(), null)), null);
               }
               catch (Exception ex)
               {

@@ -191,10 +191,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     {
                         Name = c.OutlookCalendarFolder.Name,
                         OutlookCalendarId = c.OutlookCalendarFolder.Id,
-                        Color = GetId(c.OutlookCalendarFolder.Id)
+                        Color = GetColor(c.OutlookCalendarFolder.Id)
                     }).ToList();
 
-                if (calendars.Count() == 0)
+                if (calendars.Count == 0)
                     return false;
 
                 if (State.EditedTimeline == null)
@@ -243,9 +243,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
         public override bool IsLastPage => true;
 
-        private int GetId(string id)
+        private int GetColor(string id)
         {
-            var timeline = State.EditedTimeline == null ? null : (OutlookCalendarTimeline)State.EditedTimeline;
+            var timeline = (OutlookCalendarTimeline)State.EditedTimeline;
 
             if (timeline != null)
             {
