@@ -32,7 +32,7 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
 		{
 			var googleCalendarTimeline = (GoogleCalendarTimeline) timeline;
 
-			var receivedActivities = _googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), googleCalendarTimeline.CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan) dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan) dayStartShift));
+			var receivedActivities = _googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), googleCalendarTimeline.CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift));
 
 			var activities = receivedActivities.OrderByDescending(a => a.EndTime);
 

@@ -29,21 +29,19 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
 			{
 				foreach (var timeline in timelinesWithTimestamps.Keys)
 				{
-					var t = timeline;
-
 					try
 					{
-						var googleCalendarTimeline = (ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarTimeline) t;
+						var googleCalendarTimeline = (GoogleCalendarTimeline) timeline;
 						onLoadComplete(new[]
 						{
-							t
-						}.ToDictionary(a => a, a => new DayViewLoadResult(_googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey, () => _timelineEntityFactory.Create<Group>(t), () => _timelineEntityFactory.Create<Activity>(t), googleCalendarTimeline.CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], null)), null);
+							timeline
+						}.ToDictionary(a => a, a => new DayViewLoadResult(_googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), googleCalendarTimeline.CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], null)), null);
 					}
 					catch (Exception ex)
 					{
 						onLoadComplete(new[]
 						{
-							t
+							timeline
 						}.ToDictionary(a => a, a => (DayViewLoadResult) null), ex);
 					}
 				}

@@ -15,7 +15,7 @@ public class GoogleCalendarPlugin
 	public const string SourceTypeName = "ManicTime/GoogleCalendar";
 	public const string TimelineTypeName = "ManicTime/GoogleCalendar";
 
-	private const string Name = "ManicTime.Plugin.GoogleCalendar.Name";
+	private const string DisplayNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
 
 	public GoogleCalendarPlugin(
 		ITranslator translator,
@@ -26,7 +26,7 @@ public class GoogleCalendarPlugin
 		Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
 		GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
 	{
-		var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(Name))
+		var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(DisplayNameKey))
 			.WithAllowMultipleInstances();
 
 		timelineTypeRegistry.RegisterTimeline(timelineType);
@@ -37,7 +37,7 @@ public class GoogleCalendarPlugin
 		sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
 		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
 		sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
-		sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(Name), 1)
+		sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(DisplayNameKey), 1)
 			.WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
 	}
 }

@@ -63,7 +63,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
       Google.Apis.Calendar.v3.CalendarService service = await CreateCalendarServiceAsync(timelineKey).ConfigureAwait(false);
       Google.Apis.Calendar.v3.Data.CalendarList calendarList = await ManicTime.GoogleCalendar.GoogleApiService.GetCalendarListAsync(service);
-      return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(calendarList.Items, new System.Func<Google.Apis.Calendar.v3.Data.CalendarListEntry, ClientPlugins.Timelines.GoogleCalendar.Wizard.GoogleCalendarListItem>(ToCalendarListItem)));
+      return calendarList.Items.Select(ToCalendarListItem).ToArray();
     }
 
     private async System.Threading.Tasks.Task LoadCalendarColorsAsync(string timelineKey)

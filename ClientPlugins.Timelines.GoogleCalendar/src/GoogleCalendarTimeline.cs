@@ -6,9 +6,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
     public class GoogleCalendarTimeline : Timeline
     {
-        public Int32 GroupColor
+        public int GroupColor
         {
-            get { return this.GetPropertyValueOrDefault<Int32>(StringResources.GroupColor); }
+            get { return this.GetPropertyValueOrDefault<int>(StringResources.GroupColor); }
             set { this.Properties[StringResources.GroupColor] = value; }
         }
 

@@ -196,13 +196,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       googleTimeline.DisplayName = String.IsNullOrEmpty (Title) ? Translation.Current[ResourceStrings.GetString (36842)] : Title;
       googleTimeline.UpdateInterval = TimeSpan.FromMinutes (Constants.GetInt32 (6));
 
-      var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where (_=> _.IsChecked).ToArray();
+      var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where (calendar => calendar.IsChecked).ToArray();
       if (!checkedCalendars.Any()) {
         Error = new ArgumentException (ResourceStrings.GetString (36823));
         ConnectionStatusVisible = true;
         return false;
         }
-      googleTimeline.CalendarsToShow = checkedCalendars.Select (_=> _.Id).ToArray();
+      googleTimeline.CalendarsToShow = checkedCalendars.Select (calendar => calendar.Id).ToArray();
 
       if (State.EditedTimeline == null)
         State.AddTimeline (googleTimeline);
@@ -229,9 +229,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
     private async Task<bool> Authorize(CancellationToken cancellationToken)
       {
-      var result = await googleCalendarService.GetCredentialsAsync (timelineKey, cancellationToken);
-
-      credential = result;
+      credential = await googleCalendarService.GetCredentialsAsync (timelineKey, cancellationToken);
 
       return credential != null;
       }
@@ -250,9 +248,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         CalendarList = await googleCalendarService.GetCalendarList (editedTimeline.TimelineKey);
 
         if (editedTimeline.CalendarsToShow != null)
-          CalendarList.Each (_=> {
-            if (editedTimeline.CalendarsToShow.Contains (_.Id))
-              _.IsChecked = true;
+          CalendarList.Each (calendar => {
+            if (editedTimeline.CalendarsToShow.Contains (calendar.Id))
+              calendar.IsChecked = true;
             });
         }
 
