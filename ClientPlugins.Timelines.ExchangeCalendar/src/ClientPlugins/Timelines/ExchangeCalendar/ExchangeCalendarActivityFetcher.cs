@@ -13,12 +13,12 @@ using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
-    public class ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings) : IActivityFetcher
+    public class ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE passwordEncryption, GlobalAppSettings globalAppSettings) : IActivityFetcher
     {
         private readonly ITimelineEntityFactory timelineEntityFactory = timelineEntityFactory;
         private readonly Office365Credentials credentials = credentials;
-        private readonly Office365CalendarService office365CalendarService = office365CalenderService;
-        private readonly IPE iIpe = iIpe;
+        private readonly Office365CalendarService office365CalendarService = office365CalendarService;
+        private readonly IPE passwordEncryption = passwordEncryption;
         private readonly GlobalAppSettings globalAppSettings = globalAppSettings;
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
@@ -32,10 +32,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, () => timelineEntityFactory.Create<Group>(timeline),
                     () => timelineEntityFactory.Create<Activity>(timeline), date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift),
-                    office365CalendarService, iIpe.Decrypt, dayStartShift).OrderBy(a => a.EndTime);
+                    office365CalendarService, passwordEncryption.Decrypt, dayStartShift).OrderBy(a => a.EndTime);
 
-                foreach (var i in activities)
-                    yield return i;
+                foreach (var activity in activities)
+                    yield return activity;
             }
         }
     }

@@ -10,12 +10,12 @@ using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
-    public class ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings) : IDayViewLoader
+    public class ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE passwordEncryption, GlobalAppSettings globalAppSettings) : IDayViewLoader
     {
         private readonly ITimelineEntityFactory timelineEntityFactory = timelineEntityFactory;
         private readonly Office365Credentials credentials = credentials;
-        private readonly Office365CalendarService office365CalendarService = office365CalenderService;
-        private readonly IPE iIpe = iIpe;
+        private readonly Office365CalendarService office365CalendarService = office365CalendarService;
+        private readonly IPE passwordEncryption = passwordEncryption;
         private readonly GlobalAppSettings globalAppSettings = globalAppSettings;
 
         public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
@@ -30,10 +30,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         if (exchangeCalendarTimeline.AccessToken != null)
                             credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
                         var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, () => timelineEntityFactory.Create<Group>(timeline),
-                            () => timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, office365CalendarService, iIpe.Decrypt,
+                            () => timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, office365CalendarService, passwordEncryption.Decrypt,
                             globalAppSettings.GetSnapshot().GetDayStartShift());
-                        var dict = new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null));
-                        onLoadComplete(dict, null);
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null)), null);
                     }
                     catch (Exception ex)
                     {

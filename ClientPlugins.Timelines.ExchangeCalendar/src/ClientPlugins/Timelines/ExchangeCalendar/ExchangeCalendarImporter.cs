@@ -13,13 +13,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public static class ExchangeCalendarImporter
 {
     public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup,
-        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
     {
         if (timeline.Properties.TryGetValue("email", out var email))
         {
             if (timeline.Properties.TryGetValue("server", out var server))
             {
-                var calendarItems = ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.ExchangeCalendarService.GetCalendarItems(
+                var calendarItems = LegacyApi.ExchangeCalendarService.GetCalendarItems(
                     (string)server!, decryptPassword((string)email!), from.AddDays(-1), to.AddDays(1));
 
                 return GetEvents(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
@@ -28,10 +28,8 @@ public static class ExchangeCalendarImporter
         
         if (timeline.AccessToken != null)
         {
-            var calendarWithItemsTask = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync();
-            
-            var calendarWithItems = calendarWithItemsTask.Result;
-            var timezone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var calendarWithItems = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
+            var timezone = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             return GetEvents(getNewActivity, getNewGroup, calendarWithItems, from, to, dayStartShift, timezone, timeline.SelectedCalendars.IsNullOrEmpty());
         }
@@ -60,7 +58,7 @@ public static class ExchangeCalendarImporter
                     }
                 }
                 
-                var startEnd = ManicTime.Office365Calendar.CalendarItemService.GetTimes(calendarItem, timeZone,
+                var startEnd = CalendarItemService.GetTimes(calendarItem, timeZone,
                     from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
                 
                 if (!calendarItem.IsAllDay)
@@ -78,7 +76,7 @@ public static class ExchangeCalendarImporter
                                        (string.IsNullOrEmpty(calendarItem.Location?.DisplayName)
                                            ? ""
                                            : " (" + calendarItem.Location.DisplayName + ")") + (calendarItem.Categories == null || calendarItem.Categories.Count <= 0 ? "" : 
-                                           " [" + string.Join(", ", (List<object>) calendarItem.Categories) + "]");
+                                           " [" + string.Join(", ", calendarItem.Categories) + "]");
                 activity.Group = group;
                 
                 var tooltipDescription = calendarItem.Subject;
@@ -120,7 +118,7 @@ public static class ExchangeCalendarImporter
     {
         item.DisplayName = calendarName;
         item.DisplayKey = item.DisplayName;
-        item.Color = calendarColor != null ? ColorHelper.ToRgb(calendarColor) : ColorHelper.RgbValuesToColor(255,255,255)!;
+        item.Color = calendarColor != null ? ColorHelper.ToRgb(calendarColor) : ColorHelper.RgbValuesToColor(255,255,255);
         item.SourceId = calendarName;
 
         return item;

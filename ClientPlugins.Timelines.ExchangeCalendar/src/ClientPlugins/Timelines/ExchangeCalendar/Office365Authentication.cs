@@ -13,9 +13,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
     private byte[] _serializedTokenCache;
 
-    public Office365Authentication(Office365Credentials globalCredentials)
+    public Office365Authentication(Office365Credentials office365Credentials)
     {
-      _office365Credentials = globalCredentials;
+      _office365Credentials = office365Credentials;
     }
 
     // https://docs.microsoft.com/en-us/azure/active-directory/develop/msal-net-migration-token-cache
@@ -49,7 +49,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       try
       {
         var publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
-                                                                .WithRedirectUri("http://localhost")
+                                                                .WithRedirectUri(AuthenticationConstants.ReplyUri)
                                                                 .Build();
 
         publicClientApplication.UserTokenCache.SetBeforeAccess(this.BeforeAccessNotification);

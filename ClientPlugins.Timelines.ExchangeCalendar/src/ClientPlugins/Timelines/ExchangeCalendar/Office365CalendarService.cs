@@ -14,10 +14,10 @@ public class Office365CalendarService
     private readonly TimelinesMessageClient _timelinesMessageClient;
     private readonly DataAccessApi _dataAccessApi;
 
-    public Office365CalendarService(Office365Credentials globCredentials, Office365Authentication authentication,
+    public Office365CalendarService(Office365Credentials credentials, Office365Authentication authentication,
         TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi)
     {
-        _credentials = globCredentials;
+        _credentials = credentials;
         _authentication = authentication;
         _timelinesMessageClient = timelinesMessageClient;
         _dataAccessApi = dataAccessApi;
@@ -71,22 +71,19 @@ public class Office365CalendarService
     {
         await RenewToken(timeline).ConfigureAwait(false);
 
-        var calendars = await _dataAccessApi.GetCalendars(_credentials.AccessToken).ConfigureAwait(false);
-        return calendars;
+        return await _dataAccessApi.GetCalendars(_credentials.AccessToken).ConfigureAwait(false);
     }
 
     public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
     {
         var calendars = await GetCalendars().ConfigureAwait(false);
-        var calendarViewModelItems = calendars.Select(a => new Office365CalendarViewModelItem
+        return calendars.Select(a => new Office365CalendarViewModelItem
         {
             Id = a.Id,
             Name = a.Name,
             IsChecked = false,
             CalendarColor = ClientColorHelper.FromArgb(a.Color.IsNullOrEmpty() ? Office365DefaultCalendarColor.Get() : a.Color.ToArgb()),
         }).ToArray();
-
-        return calendarViewModelItems;
     }
 
     public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline? timeline = null)
@@ -105,7 +102,6 @@ public class Office365CalendarService
         timeline.SerializedTokenCache = _credentials.SerializedTokenCache?.Select(a => (int)a).ToArray();
         timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
 
-        var saveTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
-        timeline.Timestamp = saveTimeline.Timestamp;
+        timeline.Timestamp = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result.Timestamp;
     }
 }

@@ -11,10 +11,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
 	public class ExchangeCalendarService
 	{
-		public static IEnumerable<Exchange365WS.CalendarItemType> GetCalendarItems(
+		public static IEnumerable<CalendarItemType> GetCalendarItems(
 		  string username, string password, DateTime from, DateTime to)
 		{
-			var remoteAddress = new System.Uri(ResourceStrings.GetString(26013));
+			var remoteAddress = new Uri(ResourceStrings.GetString(26013));
 			var binding = new BasicHttpBinding();
 			binding.Security.Mode = (BasicHttpSecurityMode)Constants.GetInt32(2);
 			binding.Security.Transport.ClientCredentialType = (HttpClientCredentialType)Constants.GetInt32(2);
@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 			return GetCalendarItems(wrapper, calendarFilter);
 		}
 
-		private static IEnumerable<Exchange365WS.CalendarItemType> GetCalendarItems(
+		private static IEnumerable<CalendarItemType> GetCalendarItems(
 		  ExchangeServicePortTypeClient wrapper, CalendarViewType calendarFilter)
 		{
 			FindItemType request = new FindItemType();
@@ -48,12 +48,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 				findItemResponse.FindItemResponse1.ResponseMessages.Items[Constants.GetInt32(3)].ResponseCode,
 			   findItemResponse.FindItemResponse1.ResponseMessages.Items[Constants.GetInt32(3)].MessageText)));
 			}
-			var arrayOfRealItemsType = (Exchange365WS.ArrayOfRealItemsType)((FindItemResponseMessageType)findItemResponse.FindItemResponse1.ResponseMessages.Items[Constants.GetInt32(3)]).RootFolder.Item;
+			var arrayOfRealItemsType = (ArrayOfRealItemsType)((FindItemResponseMessageType)findItemResponse.FindItemResponse1.ResponseMessages.Items[Constants.GetInt32(3)]).RootFolder.Item;
 			if (arrayOfRealItemsType.Items == null)
 			{
-				return new Exchange365WS.CalendarItemType[Constants.GetInt32(3)];
+				return new CalendarItemType[Constants.GetInt32(3)];
 			}
-			return arrayOfRealItemsType.Items.Cast<Exchange365WS.CalendarItemType>();
+			return arrayOfRealItemsType.Items.Cast<CalendarItemType>();
 		}
 	}
 }

@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory timelineFactory;
         private readonly Office365Authentication office365Authentication;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
         private bool isRefresh;
         private DelegateCommand testConnectionCommand;
         private string updateInterval;
@@ -150,12 +150,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         }
 
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials,
-            Office365Authentication authentication, Office365CalendarService office365CalenderService)
+            Office365Authentication authentication, Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.office365Authentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             Name = Translation.Current[LocalizationKeys.TimelineTypeOffice365Calendar];
             Title = Translation.Current[LocalizationKeys.TimelineTypeOffice365Calendar];
             UpdateInterval = 10 * 60 + "";
@@ -228,7 +228,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private async Task RefreshTimelineSources()
         {
-            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await office365CalendarService.GetCalendarViewModelItems();
 
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 
@@ -306,9 +306,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     .ToArray();
 
                 if (State.EditedTimeline == null)
-                    State.AddTimeline((Timeline)editedTimeline);
+                    State.AddTimeline(editedTimeline);
                 else
-                    State.UpdateTimeline((Timeline)editedTimeline);
+                    State.UpdateTimeline(editedTimeline);
 
                 return true;
             }
