@@ -1,5 +1,5 @@
 // Stand-in for the decoder of the parts' hidden resources (ResourceStrings, Constants). The resources stay hidden:
-// it decodes nothing, so the jobs that rest on them stop here.
+// it decodes nothing, so what rests on them stops here.
 internal static class ResourceStreamDecoder
 {
     public static System.IO.Stream Decode(System.IO.Stream stream) =>

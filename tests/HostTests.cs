@@ -8,7 +8,7 @@ using Plugins.CustomTitle;
 
 namespace Tests;
 
-/// <summary>What the parts register with the host, and how far the jobs that end at hidden strings or COM get.</summary>
+/// <summary>What the parts register with the host, and how far the work that ends at hidden strings or COM gets.</summary>
 public class HostTests : IDisposable
 {
     private readonly TestHost test = new();
